@@ -48,5 +48,8 @@ public class LauncherTests
 		Assert.Equal(new ResizePtyMessage(120, 40), await channel.ReadMessage());
 		client.Write("XSG_"u8);
 		await Assert.ThrowsAsync<InvalidOperationException>(channel.ReadMessage);
+		client.Write("MSG_\u0003RESAAAAEN"u8);
+		client.Dispose();
+		await Assert.ThrowsAsync<InvalidOperationException>(channel.ReadMessage);
 	}
 }
