@@ -48,7 +48,7 @@ internal static class Kernel32
 	public static bool GetExitCodeProcess(SafeProcessHandle process, out uint exitCode)
 	{
 		var (spawned, copied) = ((Process, Task))GCHandle.FromIntPtr(process.DangerousGetHandle()).Target!;
-		exitCode = spawned.HasExited && copied.IsCompleted ? (uint)spawned.ExitCode : 259;
+		exitCode = spawned.HasExited && copied.IsCompleted ? (uint)spawned.ExitCode : ExitPollerStrategy.StillActive;
 		return true;
 	}
 

@@ -37,7 +37,7 @@ internal sealed class AsyncResultPoller(SafeProcessHandle process, bool ownsHand
 /// </summary>
 internal sealed class ExitPollerStrategy
 {
-	private const uint StillActive = 259;
+	internal const uint StillActive = 259;
 
 	public static ExitPollerStrategy Instance { get; } = new();
 
